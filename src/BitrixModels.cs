@@ -56,6 +56,34 @@ public sealed class BitrixTask
     public List<int> AttachedFileIds { get; init; } = new();
 }
 
+public sealed class BitrixUser
+{
+    public int Id { get; init; }
+    public string Name { get; init; } = "";
+    public string LastName { get; init; } = "";
+    public string Email { get; init; } = "";
+    public string PhotoUrl { get; init; } = "";
+
+    /// <summary>
+    /// Name and last name, then the e-mail in angle brackets when there is one: "demo <demo@example.com>".
+    /// </summary>
+    public string DisplayName =>
+        (Name + " " + LastName).Trim() + (string.IsNullOrWhiteSpace(Email) ? "" : " <" + Email + ">");
+
+    // Списки с галочками показывают пользователя по ToString().
+    public override string ToString() => DisplayName;
+}
+
+public sealed class BitrixChat
+{
+    public int ChatId { get; init; }
+    public string Title { get; init; } = "";
+    public string Type { get; init; } = "";
+    public string EntityType { get; init; } = "";
+    public string EntityId { get; init; } = "";
+    public bool IsUserDialog { get; init; }
+}
+
 public sealed class BitrixComment
 {
     public int Id { get; init; }

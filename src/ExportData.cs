@@ -21,6 +21,56 @@ public sealed class ExportedMessage
     public string Message { get; set; } = "";
 }
 
+public sealed class ExportedUser
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string LastName { get; set; } = "";
+    public string Email { get; set; } = "";
+}
+
+public sealed class ExportedFile
+{
+    public string Name { get; set; } = "";
+    public long Size { get; set; }
+    // Путь относительно папки пользователя: files/имя.
+    public string RelativePath { get; set; } = "";
+}
+
+public sealed class ExportedTask
+{
+    public int Id { get; set; }
+    public string Title { get; set; } = "";
+    public string Description { get; set; } = "";
+    public int ResponsibleId { get; set; }
+    public int CreatedById { get; set; }
+    public string Deadline { get; set; } = "";
+    public int Priority { get; set; }
+    public int Status { get; set; }
+    public List<ExportedComment> Comments { get; set; } = [];
+    public List<ExportedFile> Files { get; set; } = [];
+}
+
+public sealed class ExportedChat
+{
+    public int ChatId { get; set; }
+    public string Title { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string EntityType { get; set; } = "";
+    public string EntityId { get; set; } = "";
+    public List<int> ParticipantIds { get; set; } = [];
+    public List<ExportedMessage> Messages { get; set; } = [];
+    // Путь к HTML-истории относительно папки пользователя: chats/имя.html.
+    public string HistoryFile { get; set; } = "";
+}
+
+public sealed class ExportedStage
+{
+    public string Title { get; set; } = "";
+    public int Sort { get; set; }
+    public string Color { get; set; } = "";
+}
+
 /// <summary>
 /// Root object of a portal export; every list starts empty rather than null.
 /// </summary>

@@ -132,7 +132,7 @@ public static class ExportImportEngine
                     // Maps the scan onto the 8–20 range of the bar. For example, 50 of 200 tasks
                     // gives 8 + 3 = 11.
                     progress?.Invoke(8 + (int)(12.0 * done / Math.Max(1, total)));
-                }, responsibleIds: null, shortMode: null, gate: gate);
+                }, responsibleIds: null, gate: gate);
                 // The full unfiltered list is cached before filtering, so a later run for another
                 // user can reuse it.
                 CacheStorage.SaveTasks(client.Webhook, all);
@@ -225,7 +225,7 @@ public static class ExportImportEngine
                 {
                     log($"\r    Просмотрено задач: {done} из {total}");
                     progress?.Invoke(8 + (int)(12.0 * done / Math.Max(1, total)));
-                }, responsibleIds: null, shortMode: null, gate: gate);
+                }, responsibleIds: null, gate: gate);
                 CacheStorage.SaveTasks(client.Webhook, all);
                 log($"  Кэш задач: обновлён (всего {all.Count}).");
             }
