@@ -9,22 +9,22 @@ public class StartTests
         File.Delete(logPath);
         Directory.CreateDirectory(Ui.SettingsFolder);
         File.Delete(Path.Combine(Ui.SettingsFolder, "settings.json"));
-        MainForm? form = null;
-        var ui = new Thread(() => typeof(MainForm).Assembly.EntryPoint!.Invoke(null, null));
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        var end = DateTime.UtcNow.AddSeconds(30);
-        while ((form = Application.OpenForms.OfType<MainForm>().FirstOrDefault()) == null || !form.IsHandleCreated)
+        string[] buttons = [];
+        var syncEnabled = true;
+        Ui.Run(() =>
         {
-            Assert.True(DateTime.UtcNow < end, "Главное окно не открылось.");
-            Thread.Sleep(50);
-        }
-
-        var (buttons, syncEnabled) = ((string[], bool))form.Invoke(new Func<(string[], bool)>(() =>
-            (Ui.All(form).OfType<Button>().Where(b => b.Visible).Select(b => b.Text).ToArray(),
-             Ui.Find<Button>(form, "Синхронизировать").Enabled)));
-        form.Invoke(new Action(form.Close));
-        Assert.True(ui.Join(10000));
+            // Главное окно осматривается и закрывается, как только цикл сообщений Program.Main простаивает.
+            void Inspect(object? sender, EventArgs e)
+            {
+                if (Application.OpenForms.OfType<MainForm>().FirstOrDefault() is not { Visible: true } form) return;
+                Application.Idle -= Inspect;
+                buttons = Ui.All(form).OfType<Button>().Where(b => b.Visible).Select(b => b.Text).ToArray();
+                syncEnabled = Ui.Find<Button>(form, "Синхронизировать").Enabled;
+                form.Close();
+            }
+            Application.Idle += Inspect;
+            typeof(MainForm).Assembly.EntryPoint!.Invoke(null, null);
+        });
 
         Assert.Equal(["Облачный Битрикс24", "Выгрузить в папку", "Загрузить из папки", "Коробочный Битрикс24", "Выгрузить в папку",
             "Загрузить из папки", "Синхронизировать", "Демо-режим", "Опции", "About", "Помощь", "Благодарность"], buttons);

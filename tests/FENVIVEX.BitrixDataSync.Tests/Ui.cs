@@ -1,4 +1,9 @@
+using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+
+// Окна и общая папка настроек не делятся между потоками: тесты идут по одному.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace FENVIVEX.BitrixDataSync.Tests;
 
@@ -14,6 +19,36 @@ internal static class Ui
         var folder = Path.Combine(Path.GetTempPath(), "fenvivex-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+    }
+
+    // Под Mono контекст синхронизации Windows Forms привязан к потоку, который первым его создал,
+    // поэтому всё, что касается окон, идёт в одном потоке.
+    private static readonly BlockingCollection<Action> Queue = new();
+
+    static Ui()
+    {
+        var thread = new Thread(() => { foreach (var action in Queue.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    /// <summary>Выполняет тело теста в потоке окон, где await в обработчиках программы возвращается, как в её окне.</summary>
+    public static void Run(Action body)
+    {
+        ExceptionDispatchInfo? error = null;
+        using var done = new ManualResetEventSlim();
+        Queue.Add(() =>
+        {
+            try
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                body();
+            }
+            catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
+            finally { done.Set(); }
+        });
+        done.Wait();
+        error?.Throw();
     }
 
     public static string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FENVIVEX Bitrix Data Sync");
