@@ -527,7 +527,7 @@ public sealed class BitrixApiClient
 
     public async Task<int> AddStageAsync(string title, int entityId, string entityType, int sort, CancellationToken ct = default)
     {
-        var body = await CallAsync("task.stages.add", new { fields = new { TITLE = title, entityId = entityType == "U" ? 0 : entityId }, onlyUsed = true }, ct);
+        var body = await CallAsync("task.stages.add", new { fields = new { TITLE = title, SORT = sort, entityId = entityType == "U" ? 0 : entityId }, onlyUsed = true }, ct);
         using var doc = JsonDocument.Parse(body);
         var result = doc.RootElement;
         return result.GetProperty("result").AsInt();

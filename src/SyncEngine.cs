@@ -451,13 +451,13 @@ public static class SyncEngine
             int added = 0;
             foreach (var c in comments.OrderBy(c => c.PostDate))
             {
-                var norm = NormalizeComment(c.Message);
-                // Duplicates are found by normalized text, so changes in spacing or letter case
-                // alone do not make a comment new.
-                if (existing.Contains(norm)) continue; // дубликат — пропускаем
                 // Each posted comment starts with the author label and the original post date,
                 // since it is posted by the webhook owner.
                 string msg = $"**{userLabel(c.AuthorId)} ({c.PostDate})**\n{c.Message}";
+                // Duplicates are found by the normalized text as posted, so changes in spacing or
+                // letter case alone do not make a comment new.
+                var norm = NormalizeComment(msg);
+                if (existing.Contains(norm)) continue; // дубликат — пропускаем
                 try { await boxed.AddCommentAsync(targetTaskId, msg, ct); added++; existing.Add(norm); }
                 catch (Exception ex) { log($"  ! Комментарий не перенесён: {ex.Message}"); }
             }
