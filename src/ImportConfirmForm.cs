@@ -53,7 +53,7 @@ public sealed class ImportConfirmForm : Form
         _okButton.Bounds = new Rectangle(200, 392, 130, 34);
         _okButton.Click += (_, _) =>
         {
-            // With no users the button has a second handler added below that returns Abort; this
+            // With no users the button has a second handler added below that returns Retry; this
             // early return stops the first handler from also showing the selection warning.
             if (users.Count == 0)
             {
@@ -73,13 +73,13 @@ public sealed class ImportConfirmForm : Form
         _cancelButton.Click += (_, _) => DialogResult = DialogResult.Cancel;
         Controls.Add(_cancelButton);
 
-        // Click handlers run in the order they were attached, so the Abort handler runs after the
+        // Click handlers run in the order they were attached, so the Retry handler runs after the
         // first one has already returned.
         if (users.Count == 0)
         {
             _okButton.Text = "Открыть папку";
-            // Abort tells the caller to open the folder instead of importing.
-            _okButton.Click += (_, _) => DialogResult = DialogResult.Abort;
+            // Retry tells the caller to choose the folder again instead of importing.
+            _okButton.Click += (_, _) => DialogResult = DialogResult.Retry;
         }
 
         AcceptButton = _okButton;
