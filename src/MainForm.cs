@@ -278,6 +278,7 @@ public sealed class MainForm : Form
             _settings.BoxedWebhook = "https://demo-box.b24.example/rest/1/demo_demo_demo/";
             _demoMode = true;
             _settingsCtl.DemoMode = true;
+            _transferCtl.DemoMode = true;
             _demoButton.ForeColor = DemoGreen;
             _demoButton.FlatAppearance.BorderColor = DemoGreen;
             _demoButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(230, 242, 230);
@@ -288,6 +289,7 @@ public sealed class MainForm : Form
             _settings.BoxedWebhook = _savedBoxed;
             _demoMode = false;
             _settingsCtl.DemoMode = false;
+            _transferCtl.DemoMode = false;
             _demoButton.ForeColor = DemoRed;
             _demoButton.FlatAppearance.BorderColor = DemoRed;
             _demoButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(246, 230, 230);

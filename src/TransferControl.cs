@@ -98,6 +98,11 @@ public sealed class TransferControl : UserControl
 
     public event System.Action? BackRequested;
 
+    /// <summary>
+    /// Демо-режим: вместо выгрузки и загрузки идёт их имитация, без выбора папки и запросов к порталу.
+    /// </summary>
+    public bool DemoMode { get; set; }
+
     // ── State ──────────────────────────────────────────────────────────────────
     private CancellationTokenSource? _cts;
     private WorkGate? _gate;
@@ -189,7 +194,7 @@ public sealed class TransferControl : UserControl
             // The first Import click only picks the folder and users, then returns. The transfer
             // itself starts on the next click, once _importPrepared is true. The early return
             // still passes through finally, so the run and test buttons reappear.
-            if (_mode == TransferMode.Import && !_importPrepared)
+            if (_mode == TransferMode.Import && !_importPrepared && !DemoMode)
             {
                 var ok = await PrepareImportAsync();
                 if (!ok) return;
@@ -218,7 +223,11 @@ public sealed class TransferControl : UserControl
             // limit.
             var testLimit = testMode ? (int?)1 : null;
 
-            if (_mode == TransferMode.Export)
+            if (DemoMode)
+            {
+                await ExportImportEngine.RunDemoAsync(_mode == TransferMode.Export, AppendLog, v => _progressBar.Value = v, _cts.Token);
+            }
+            else if (_mode == TransferMode.Export)
             {
                 string? folder = null;
                 using (var dlg = new FolderBrowserDialog())

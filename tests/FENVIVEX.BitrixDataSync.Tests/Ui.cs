@@ -47,8 +47,27 @@ internal static class Ui
             catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); }
             finally { done.Set(); }
         });
-        done.Wait();
+        if (!done.Wait(TimeSpan.FromMinutes(3))) throw new TimeoutException("Окно программы не ответило.");
         error?.Throw();
+    }
+
+    /// <summary>
+    /// Отвечает на модальные окна по очереди: когда сверху окно с кнопкой очередного шага,
+    /// выполняет его действие над окном и нажимает эту кнопку.
+    /// </summary>
+    public static void Answer(params (string Button, Action<Form>? Before)[] steps)
+    {
+        var queue = new Queue<(string Button, Action<Form>? Before)>(steps);
+        void OnIdle(object? sender, EventArgs e)
+        {
+            if (queue.Count == 0) { Application.Idle -= OnIdle; return; }
+            var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f is not MainForm);
+            if (top == null || All(top).OfType<Button>().FirstOrDefault(b => b.Text == queue.Peek().Button) is not { } button) return;
+            // Шаг снимается до нажатия: кнопка может открыть следующее модальное окно.
+            queue.Dequeue().Before?.Invoke(top);
+            button.PerformClick();
+        }
+        Application.Idle += OnIdle;
     }
 
     public static string SettingsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FENVIVEX Bitrix Data Sync");
@@ -57,7 +76,7 @@ internal static class Ui
         => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     public static T Find<T>(Control root, string text) where T : Control
-        => All(root).OfType<T>().First(c => c.Text == text);
+        => All(root).OfType<T>().First(c => c.Text == text && c.Visible);
 
     public static void Click(Control root, string text) => Find<Button>(root, text).PerformClick();
 
