@@ -1,3 +1,4 @@
+// Тесты страницы подключения, теста соединения и выбора пользователей против заглушки Битрикс24.
 using BitrixStub;
 
 namespace FENVIVEX.BitrixDataSync.Tests;

@@ -1,3 +1,4 @@
+// Тесты демо-режима, окна «Опции», About и «Помощь» из главного окна.
 using System.Reflection;
 
 namespace FENVIVEX.BitrixDataSync.Tests;

@@ -1,3 +1,4 @@
+// Тест запуска: Program.Main открывает главное окно и пишет app.log.
 namespace FENVIVEX.BitrixDataSync.Tests;
 
 public class StartTests

@@ -1,3 +1,4 @@
+// Тесты синхронизации облако → коробка через SyncEngine.RunAsync против заглушки Битрикс24.
 using System.Text.Json.Nodes;
 using BitrixStub;
 

@@ -1,3 +1,4 @@
+// Тесты выгрузки в папку и загрузки из папки через ExportImportEngine против заглушки Битрикс24.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using BitrixStub;
