@@ -19,14 +19,13 @@ public class SyncTests : IDisposable
 
     private CloudBoxSettings Settings => new() { CloudWebhook = _stub.Cloud.Webhook, BoxedWebhook = _stub.Boxed.Webhook };
 
-    private async Task<List<BitrixUser>> CloudUsers(params int[] ids)
-        => (await new BitrixApiClient(_stub.Cloud.Webhook).GetUsersAsync()).Where(u => ids.Contains(u.Id)).ToList();
+    private Task<List<BitrixUser>> CloudUsers(params int[] ids) => Portals.CloudUsers(_stub, ids);
 
     private Task Run(SyncOptions options, List<BitrixUser> users, Func<BitrixUser, bool>? confirm = null, WorkGate? gate = null,
         bool avatar = false, CancellationToken ct = default)
         => SyncEngine.RunAsync(Settings, users, options, _log.Add, ct, confirm, gate, avatar);
 
-    private static List<JsonObject> All(Portal portal, string name) => portal.State[name]!.AsArray().Select(n => n!.AsObject()).ToList();
+    private static List<JsonObject> All(Portal portal, string name) => Portals.All(portal, name);
 
     private static JsonObject Task(Portal portal, string title) => All(portal, "tasks").Single(t => (string?)t["title"] == title);
 

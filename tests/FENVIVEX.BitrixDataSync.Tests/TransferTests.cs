@@ -19,8 +19,7 @@ public class TransferTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private async Task<List<BitrixUser>> CloudUsers(params int[] ids)
-        => (await new BitrixApiClient(_stub.Cloud.Webhook).GetUsersAsync()).Where(u => ids.Contains(u.Id)).ToList();
+    private Task<List<BitrixUser>> CloudUsers(params int[] ids) => Portals.CloudUsers(_stub, ids);
 
     /// <summary>Выгрузка облака, как её запускает TransferControl; возвращает папку export_….</summary>
     private async Task<string> Export(List<BitrixUser> users, int? limit = null, bool avatars = false)
@@ -36,7 +35,7 @@ public class TransferTests : IDisposable
 
     private static ExportData Data(string userDir) => JsonSerializer.Deserialize<ExportData>(File.ReadAllText(Path.Combine(userDir, "data.json")))!;
 
-    private static List<JsonObject> All(Portal portal, string name) => portal.State[name]!.AsArray().Select(n => n!.AsObject()).ToList();
+    private static List<JsonObject> All(Portal portal, string name) => Portals.All(portal, name);
 
     [Fact]
     public async Task ExportWritesTasksFilesChatsPlanAndAvatarPerUser()

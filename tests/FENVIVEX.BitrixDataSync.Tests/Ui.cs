@@ -92,3 +92,13 @@ internal static class Ui
         }
     }
 }
+
+/// <summary>Чтение заглушки в тестах: пользователи облака, как их даёт выбор пользователей, и списки данных портала.</summary>
+internal static class Portals
+{
+    public static async Task<List<BitrixUser>> CloudUsers(BitrixStub.StubServer stub, int[] ids)
+        => (await new BitrixApiClient(stub.Cloud.Webhook).GetUsersAsync()).Where(u => ids.Contains(u.Id)).ToList();
+
+    public static List<System.Text.Json.Nodes.JsonObject> All(BitrixStub.Portal portal, string name)
+        => portal.State[name]!.AsArray().Select(n => n!.AsObject()).ToList();
+}
