@@ -282,7 +282,7 @@ public sealed class BitrixApiClient
         var body = await CallAsync("tasks.task.get", new
         {
             taskId,
-            select = new[] { "ID", "TITLE", "DESCRIPTION", "RESPONSIBLE_ID", "CREATED_BY", "DEADLINE", "PRIORITY", "UF_TASK_WEBDAV_FILES" },
+            select = new[] { "ID", "TITLE", "DESCRIPTION", "RESPONSIBLE_ID", "CREATED_BY", "DEADLINE", "PRIORITY", "REAL_STATUS", "UF_TASK_WEBDAV_FILES" },
         }, ct);
         using var doc = JsonDocument.Parse(body);
         var root = doc.RootElement;
@@ -305,7 +305,7 @@ public sealed class BitrixApiClient
     {
         var tasks = new List<BitrixTask>();
         int start = 0, total = 0;
-        var select = new[] { "ID", "TITLE", "DESCRIPTION", "RESPONSIBLE_ID", "CREATED_BY", "DEADLINE", "PRIORITY", "UF_TASK_WEBDAV_FILES" };
+        var select = new[] { "ID", "TITLE", "DESCRIPTION", "RESPONSIBLE_ID", "CREATED_BY", "DEADLINE", "PRIORITY", "REAL_STATUS", "UF_TASK_WEBDAV_FILES" };
         var responsibleIdsList = responsibleIds?.ToList();
         object? filter = null;
         // No ids or an empty list means no filter, so tasks of all responsible users are listed.
@@ -736,8 +736,9 @@ public sealed class BitrixApiClient
                 if (fileEl.TryGetProperty("chatId", out var chatIdEl)) fileChatId = chatIdEl.AsInt();
                 else if (fileEl.TryGetProperty("chat_id", out var chatIdEl2)) fileChatId = chatIdEl2.AsInt();
                 // Only files whose chat id matches this chat are kept; a file with no chat id
-                // counts as chat 0 and is dropped.
-                if (fileChatId != chatId) continue;
+                // counts as chat 0 and is dropped. A person-to-person dialog is asked for by the
+                // other user's id, so its files, which carry the dialog's own chat id, are all kept.
+                if (!isUserDialog && fileChatId != chatId) continue;
                 if (fileEl.TryGetProperty("id", out var idEl)) filesInThisChat.Add(idEl.AsInt());
             }
             // Every message gets the same list of file ids from the whole response, not the files
@@ -750,8 +751,8 @@ public sealed class BitrixApiClient
     public async Task<List<AttachedFile>> GetTaskFilesAsync(IEnumerable<int> attachedObjectIds, CancellationToken ct = default)
     {
         var files = new List<AttachedFile>();
-        // Each attachment is fetched on its own; any failure is logged and that file skipped, so
-        // one bad id never stops the rest.
+        // Each attachment is fetched on its own; any failure but a cancellation is logged and that
+        // file skipped, so one bad id never stops the rest.
         foreach (var aoId in attachedObjectIds)
         {
             try
@@ -773,7 +774,7 @@ public sealed class BitrixApiClient
                         var fres = fdoc.RootElement.GetProperty("result");
                         url = fres.TryGetProperty("DOWNLOAD_URL", out var fdu) ? (fdu.GetString() ?? "") : "";
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (ex is not OperationCanceledException)
                     {
                         Log.Write($"GetTaskFiles: disk.file.get ошибка для {aoId}/{fileId}: {ex.Message}");
                     }
@@ -787,7 +788,7 @@ public sealed class BitrixApiClient
                 var size = result.TryGetProperty("SIZE", out var s) ? s.AsInt64() : 0L;
                 files.Add(new AttachedFile { Name = name, DownloadUrl = url, Size = size });
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 Log.Write($"GetTaskFiles: disk.attachedObject.get ошибка для {aoId}: {ex.Message}");
             }
@@ -835,10 +836,12 @@ public sealed class BitrixApiClient
     {
         var root = await GetUserStorageRootAsync(ct);
         if (!root.HasValue) throw new InvalidOperationException("Не удалось получить корневую папку диска.");
-        // ищем существующую папку
-        var body = await CallAsync("disk.folder.getChildren", new { id = root.Value }, ct);
-        using (var doc = JsonDocument.Parse(body))
+        // ищем существующую папку; дочерние объекты приходят страницами, следующую указывает "next"
+        for (int? start = 0; start.HasValue;)
         {
+            var body = await CallAsync("disk.folder.getChildren", new { id = root.Value, start = start.Value }, ct);
+            using var doc = JsonDocument.Parse(body);
+            start = doc.RootElement.TryGetProperty("next", out var next) ? next.AsInt() : null;
             var result = doc.RootElement.GetProperty("result");
             foreach (var item in result.EnumerateArray())
             {

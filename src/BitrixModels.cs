@@ -15,7 +15,7 @@ internal static class JsonExt
     /// </summary>
     public static int AsInt(this JsonElement j)
     {
-        if (j.ValueKind == JsonValueKind.Number) return j.GetInt32();
+        if (j.ValueKind == JsonValueKind.Number) return j.TryGetInt32(out var n) ? n : 0;
         if (j.ValueKind == JsonValueKind.String && int.TryParse(j.GetString(), out var x)) return x;
         if (j.ValueKind == JsonValueKind.True) return 1;
         return 0;
@@ -25,7 +25,7 @@ internal static class JsonExt
     /// </summary>
     public static long AsInt64(this JsonElement j)
     {
-        if (j.ValueKind == JsonValueKind.Number) return j.GetInt64();
+        if (j.ValueKind == JsonValueKind.Number) return j.TryGetInt64(out var n) ? n : 0;
         if (j.ValueKind == JsonValueKind.String && long.TryParse(j.GetString(), out var x)) return x;
         return 0;
     }

@@ -213,7 +213,7 @@ namespace FENVIVEX.BitrixDataSync
             }
 
             _running = true;
-            _cts = new CancellationTokenSource();
+            var cts = _cts = new CancellationTokenSource();
             _gate = new WorkGate();
             _runButton.Visible = false;
             _pauseButton.Visible = true;
@@ -241,11 +241,11 @@ namespace FENVIVEX.BitrixDataSync
                 {
                     // The demo run receives no settings, users, gate or confirmation callback, so
                     // Pause and Resume have no effect on it.
-                    await SyncEngine.RunDemoAsync(options, AppendLog, _cts.Token);
+                    await SyncEngine.RunDemoAsync(options, AppendLog, cts.Token);
                 }
                 else
                 {
-                    await SyncEngine.RunAsync(_settings, _users, options, AppendLog, _cts.Token, ConfirmBoxedUserNotFound, _gate, _transferAvatar);
+                    await SyncEngine.RunAsync(_settings, _users, options, AppendLog, cts.Token, ConfirmBoxedUserNotFound, _gate, _transferAvatar);
                 }
             }
             catch (OperationCanceledException)
@@ -258,20 +258,24 @@ namespace FENVIVEX.BitrixDataSync
             }
             finally
             {
-                // Always returns the UI to idle and drops the token source and gate, so the next
-                // run starts with fresh ones.
-                _running = false;
-                _cts.Dispose();
-                _cts = null;
-                _gate = null;
-                _pauseButton.Visible = false;
-                _resumeButton.Visible = false;
-                _stopButton.Visible = false;
-                _pauseButton.Enabled = true;
-                _resumeButton.Enabled = false;
-                _runButton.Visible = true;
-                _runButton.Text = "Запустить синхронизацию";
-                _runButton.Enabled = true;
+                // Returns the UI to idle and drops the token source and gate, so the next run starts
+                // with fresh ones. A run left by Back that ends after a new run has started leaves
+                // the new run's token source, gate and buttons alone.
+                cts.Dispose();
+                if (ReferenceEquals(_cts, cts))
+                {
+                    _running = false;
+                    _cts = null;
+                    _gate = null;
+                    _pauseButton.Visible = false;
+                    _resumeButton.Visible = false;
+                    _stopButton.Visible = false;
+                    _pauseButton.Enabled = true;
+                    _resumeButton.Enabled = false;
+                    _runButton.Visible = true;
+                    _runButton.Text = "Запустить синхронизацию";
+                    _runButton.Enabled = true;
+                }
             }
         }
 

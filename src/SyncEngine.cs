@@ -91,7 +91,9 @@ public static class SyncEngine
 
         // список чатов облака и его участников — для чатов/истории
         var allChats = new List<BitrixChat>();
-        var chatParticipants = new Dictionary<int, List<int>>();
+        // Keyed by the chat itself: a personal dialog's id is a user id and may equal a group
+        // chat's id.
+        var chatParticipants = new Dictionary<BitrixChat, List<int>>();
         if (o.SyncChat)
         {
             allChats = await cloud.GetChatsAsync(ct);
@@ -105,12 +107,12 @@ public static class SyncEngine
                     // and maps to boxed users.
                     var p = new List<int> { ch.ChatId };
                     if (cloudMe.Id > 0 && !p.Contains(cloudMe.Id)) p.Add(cloudMe.Id);
-                    chatParticipants[ch.ChatId] = p;
+                    chatParticipants[ch] = p;
                 }
                 else
                 {
-                    try { chatParticipants[ch.ChatId] = await cloud.GetChatUsersAsync(ch.ChatId, ct); }
-                    catch { chatParticipants[ch.ChatId] = new List<int>(); }
+                    try { chatParticipants[ch] = await cloud.GetChatUsersAsync(ch.ChatId, ct); }
+                    catch { chatParticipants[ch] = new List<int>(); }
                 }
             }
         }
@@ -133,7 +135,7 @@ public static class SyncEngine
         // Only tasks are counted. Chat, column, comment and file errors are logged without
         // changing these counters.
         int done = 0, failed = 0;
-        var processedChatIds = new HashSet<int>();
+        var processedChatIds = new HashSet<BitrixChat>();
 
         foreach (var su in selectedUsers)
         {
@@ -222,9 +224,9 @@ public static class SyncEngine
                     {
                         try { targetId = await boxed.AddTaskAsync(fields, ct); }
                         catch (Exception ex) { failed++; log($"  ! Ошибка создания задачи: {ex.Message}"); continue; }
-                        // Later cloud tasks with the same title in this run will find this task as
-                        // the existing one.
-                        if (key.Length > 0) boxedTaskByTitle[key] = targetId;
+                        // In merge mode later cloud tasks with the same title in this run will find
+                        // this task as the existing one; replace mode must not delete it again.
+                        if (key.Length > 0 && o.Mode == SyncMode.Merge) boxedTaskByTitle[key] = targetId;
                         done++; log($"  → создана (ID {targetId})");
                     }
 
@@ -303,14 +305,14 @@ public static class SyncEngine
                 {
                     if (gate is not null) await gate.WaitIfPausedAsync(ct);
                     ct.ThrowIfCancellationRequested();
-                    if (processedChatIds.Contains(ch.ChatId)) continue;
-                    var participants = chatParticipants.TryGetValue(ch.ChatId, out var pp) ? pp : new List<int>();
+                    if (processedChatIds.Contains(ch)) continue;
+                    var participants = chatParticipants.TryGetValue(ch, out var pp) ? pp : new List<int>();
                     // An empty participant list, including one left by a failed member request,
                     // does not filter the chat out. Such a chat is taken by whichever user reaches
                     // it first.
                     if (participants.Count > 0 && !participants.Contains(su.Id)) continue;
                     // Claims the chat for this run, so a later pass over the same list skips it.
-                    if (!processedChatIds.Add(ch.ChatId)) continue;
+                    if (!processedChatIds.Add(ch)) continue;
 
                     try
                     {
@@ -360,7 +362,8 @@ public static class SyncEngine
                             // type CHAT, named by chunkTitle.
                             var boxedType = ch.IsUserDialog ? "CHAT" : ch.Type;
                             targetChatId = await boxed.CreateChatAsync(chunkTitle, boxedType, ch.EntityType, ch.EntityId, ct);
-                            if (key.Length > 0) boxedChatByTitle[key] = targetChatId;
+                            // Replace mode must not delete a chat created in this run again.
+                            if (key.Length > 0 && o.Mode == SyncMode.Merge) boxedChatByTitle[key] = targetChatId;
                             await boxed.AddChatUsersAsync(targetChatId, mapped, ct);
                             log($"  Чат «{Truncate(chunkTitle, 50)}» → создан (ID {targetChatId}), участников: {mapped.Count}");
                         }

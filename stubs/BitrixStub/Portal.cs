@@ -132,10 +132,10 @@ public sealed class Portal
                     var one => new List<int> { I(one) },
                 };
                 var tasks = Arr("tasks").Where(t => ids == null || ids.Contains(I(t!["responsibleId"])));
-                return Page(tasks.Select(t => t!.DeepClone()), I(p["start"]), page => new JsonObject { ["tasks"] = page });
+                return Page(tasks.Select(t => Selected(t!, p["select"])), I(p["start"]), page => new JsonObject { ["tasks"] = page });
             }
             case "tasks.task.get":
-                return Result(new JsonObject { ["task"] = Task(p["taskId"]).DeepClone() });
+                return Result(new JsonObject { ["task"] = Selected(Task(p["taskId"]), p["select"]) });
             case "tasks.task.add":
             {
                 var task = new JsonObject
@@ -278,7 +278,7 @@ public sealed class Portal
             case "disk.folder.getChildren":
             {
                 var folderId = I(p["id"]);
-                return Result(new JsonArray(Arr("disk").Where(o => I(o!["PARENT_ID"]) == folderId).Select(o => (JsonNode?)FileJson(o!.AsObject())).ToArray()));
+                return Page(Arr("disk").Where(o => I(o!["PARENT_ID"]) == folderId).Select(o => (JsonNode)FileJson(o!.AsObject())), I(p["start"]), page => page);
             }
             case "disk.folder.addSubFolder":
             {
@@ -332,6 +332,16 @@ public sealed class Portal
         foreach (var pair in f)
             if (TaskFields.TryGetValue(pair.Key, out var key))
                 task[key] = pair.Value?.DeepClone();
+    }
+
+    /// <summary>Как Битрикс24, отдаёт только поля из select: REAL_STATUS — realStatus, UF_TASK_WEBDAV_FILES — ufTaskWebdavFiles.</summary>
+    private static JsonObject Selected(JsonNode task, JsonNode? select)
+    {
+        var keys = (select as JsonArray ?? []).Select(n => string.Concat(S(n).ToLowerInvariant().Split('_').Select((w, i) => i == 0 || w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w.Substring(1))));
+        var answer = new JsonObject();
+        foreach (var pair in task.AsObject())
+            if (select == null || keys.Contains(pair.Key)) answer[pair.Key] = pair.Value?.DeepClone();
+        return answer;
     }
 
     private static List<int> Ids(JsonNode? list) => list is JsonArray a ? a.Select(I).ToList() : [];

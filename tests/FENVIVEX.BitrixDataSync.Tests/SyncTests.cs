@@ -38,6 +38,9 @@ public class SyncTests : IDisposable
     [Fact]
     public async Task SyncCarriesTasksChatsHistoryPlanAndAvatarToTheBoxedPortal()
     {
+        // Файл в личном диалоге и групповой чат с тем же id, что у собеседника диалога (2).
+        _stub.Cloud.State["messages"]![3]!["files"] = new JsonArray(503);
+        _stub.Cloud.State["chats"]!.AsArray().Add(new JsonObject { ["id"] = 2, ["title"] = "Чат номер два", ["type"] = "chat", ["users"] = new JsonArray(1, 3) });
         var options = new SyncOptions { SyncChat = true, SyncChatHistory = true, SyncMyPlan = true, Mode = SyncMode.Merge };
         await Run(options, await CloudUsers(1, 2), avatar: true);
 
@@ -58,12 +61,14 @@ public class SyncTests : IDisposable
         var dialog = All(boxed, "chats").Single(c => (string?)c["title"] == "Борис Иванов");
         Assert.Equal("chat", (string?)dialog["type"]);
         Assert.Equal([1, 2, 3], dialog["users"]!.AsArray().Select(u => (int)u!).OrderBy(u => u));
+        Assert.Equal([1, 2, 4], All(boxed, "chats").Single(c => (string?)c["title"] == "Чат номер два")["users"]!.AsArray().Select(u => (int)u!).OrderBy(u => u));
 
         var historyFolder = All(boxed, "disk").Single(o => (string?)o["NAME"] == "История чатов");
         var history = All(boxed, "disk").Single(o => (int)o["PARENT_ID"]! == (int)historyFolder["ID"]!);
         Assert.StartsWith("chat_2_", (string)history["NAME"]!);
         var html = System.Text.Encoding.UTF8.GetString(_stub.Boxed.Download((int)history["ID"]!)!);
         Assert.Contains("Анна, созвонимся?", System.Net.WebUtility.HtmlDecode(html));
+        Assert.Contains("[вложенных файлов: 1]", html);
         var saved = _log.Single(l => l.StartsWith("  Сохранено: ")).Substring("  Сохранено: ".Length);
         Assert.Equal(html, File.ReadAllText(saved));
 
@@ -83,15 +88,33 @@ public class SyncTests : IDisposable
         Assert.Equal(["Общий проект", "Борис Иванов"], Titles(_stub.Boxed, "chats", "title"));
         Assert.Equal(["В работе", "Новые", "Готово"], Titles(_stub.Boxed, "stages", "TITLE"));
 
+        // Вторая задача и второй чат с теми же названиями не удаляют созданные в этом же запуске.
         using var other = new StubServer();
+        other.Cloud.State["tasks"]!.AsArray().Add(new JsonObject { ["id"] = 8, ["title"] = "Общая задача", ["responsibleId"] = 1 });
+        other.Cloud.State["chats"]!.AsArray().Add(new JsonObject { ["id"] = 13, ["title"] = "Общий проект", ["type"] = "chat", ["users"] = new JsonArray(1, 2) });
         await SyncEngine.RunAsync(new CloudBoxSettings { CloudWebhook = other.Cloud.Webhook, BoxedWebhook = other.Boxed.Webhook },
             anna, new SyncOptions { SyncChat = true, SyncMyPlan = true, Mode = SyncMode.Replace }, _log.Add, default);
-        var replaced = Task(other.Boxed, "Общая задача");
-        Assert.NotEqual(1, (int)replaced["id"]!);
-        Assert.Equal(["Общий проект"], All(other.Boxed, "chats").Where(c => c["hidden"]!.AsArray().Count > 0).Select(c => (string)c["title"]!));
-        Assert.Equal(2, All(other.Boxed, "chats").Count(c => (string?)c["title"] == "Общий проект"));
+        Assert.Equal(2, All(other.Boxed, "tasks").Count(t => (string?)t["title"] == "Общая задача" && (int)t["id"]! != 1));
+        Assert.Equal([20], All(other.Boxed, "chats").Where(c => c["hidden"]!.AsArray().Count > 0).Select(c => (int)c["id"]!));
+        Assert.Equal(3, All(other.Boxed, "chats").Count(c => (string?)c["title"] == "Общий проект"));
         Assert.Equal(["Новые", "В работе", "Готово"], All(other.Boxed, "stages").OrderBy(s => (int)s["SORT"]!).Select(s => (string)s["TITLE"]!));
         Assert.DoesNotContain(31, All(other.Boxed, "stages").Select(s => (int)s["ID"]!));
+    }
+
+    [Fact]
+    public async Task FilesGoToTheExistingFolderAndAreLinkedInTheTask()
+    {
+        // Папка «Перенесённые файлы» уже есть в корне диска коробки, на второй странице его содержимого.
+        var disk = _stub.Boxed.State["disk"]!.AsArray();
+        disk.Add(new JsonObject { ["ID"] = 5000, ["NAME"] = "Мой диск", ["TYPE"] = "root", ["OWNER"] = 1, ["PARENT_ID"] = 0 });
+        for (var i = 1; i <= 60; i++) disk.Add(new JsonObject { ["ID"] = 5000 + i, ["NAME"] = $"Файл {i}.txt", ["TYPE"] = "file", ["PARENT_ID"] = 5000, ["CONTENT"] = "" });
+        disk.Add(new JsonObject { ["ID"] = 5100, ["NAME"] = "Перенесённые файлы", ["TYPE"] = "folder", ["PARENT_ID"] = 5000 });
+        await Run(new SyncOptions { SyncFiles = true }, await CloudUsers(1));
+
+        Assert.Single(All(_stub.Boxed, "disk"), o => (string?)o["NAME"] == "Перенесённые файлы");
+        var plan = All(_stub.Boxed, "disk").Single(o => (string?)o["NAME"] == "План.txt");
+        Assert.Equal(5100, (int)plan["PARENT_ID"]!);
+        Assert.Contains("**Файлы из облака:**\nПлан.txt (0 КБ) — ", (string)Task(_stub.Boxed, "Подготовить отчёт за квартал")["description"]!);
     }
 
     [Fact]
@@ -126,6 +149,31 @@ public class SyncTests : IDisposable
         Assert.Equal(["Общий проект"], Titles(_stub.Boxed, "chats", "title"));
         Assert.Equal(["В работе"], Titles(_stub.Boxed, "stages", "TITLE"));
         Assert.Contains("  Чаты: пропущены — вебхук показывает чаты только владельца (ID 1).", _log);
+    }
+
+    [Fact]
+    public async Task ARunLeftByBackDoesNotTakeAwayTheStopOfTheNextRun()
+    {
+        var anna = await CloudUsers(1);
+        Ui.Run(() =>
+        {
+            using var host = new Form();
+            var page = new SyncControl(Settings);
+            host.Controls.Add(page);
+            host.Show();
+            var log = page.Controls.OfType<TextBox>().Single();
+            page.SetContext(anna, false);
+            Ui.Find<CheckBox>(page, "Перенести колонки «Мой план» (стадии текущего пользователя)").Checked = false;
+            Ui.Click(page, "Запустить синхронизацию");
+            // «← Назад» и снова на страницу синхронизации, пока первый запуск ещё идёт.
+            page.SetContext(anna, false);
+            Ui.Find<RadioButton>(page, "Задачи + Чат").Checked = true;
+            Ui.Click(page, "Запустить синхронизацию");
+
+            Ui.Pump(() => log.Text.Contains("Готово. Задач перенесено: 2"));
+            Ui.Click(page, "Остановить");
+            Ui.Pump(() => log.Text.Contains("Синхронизация отменена пользователем."));
+        });
     }
 
     [Fact]
