@@ -325,9 +325,10 @@ public static class ExportImportEngine
                     var participants = new List<int>();
                     if (ch.IsUserDialog)
                     {
-                        // For a one-to-one dialog, the chat id itself is recorded as the only
-                        // participant id.
+                        // For a one-to-one dialog, the chat id itself is the other user's id; the
+                        // exported user, whose dialog it is, is the second participant.
                         participants.Add(ch.ChatId);
+                        if (ch.ChatId != su.Id) participants.Add(su.Id);
                     }
                     else
                     {
@@ -781,7 +782,7 @@ public static class ExportImportEngine
                             var msg = prefix + "\n" + m.Message;
                             await client.AddMessageAsync(chatId, msg, ct);
                         }
-                        catch { }
+                        catch (Exception ex) { failed++; log("    ! Сообщение: " + ex.Message); }
                     }
 
                     if (!string.IsNullOrWhiteSpace(ch.HistoryFile))

@@ -11,6 +11,8 @@ public sealed class ImportConfirmForm : Form
     private readonly Label _caption = new();
     private readonly TextBox _searchBox = new();
     private List<BitrixUser> _allUsers = new();
+    // Unchecked users are kept by id, so a new search does not check them again.
+    private readonly HashSet<int> _uncheckedIds = new();
 
     public ImportConfirmForm(string sourcePortal, string destPortal, List<BitrixUser> users)
     {
@@ -41,6 +43,11 @@ public sealed class ImportConfirmForm : Form
         _usersList.Bounds = new Rectangle(14, 108, 492, 234);
         _usersList.CheckOnClick = true;
         _usersList.IntegralHeight = false;
+        _usersList.ItemCheck += (_, e) =>
+        {
+            if (_usersList.Items[e.Index] is not BitrixUser user) return;
+            if (e.NewValue == CheckState.Checked) _uncheckedIds.Remove(user.Id); else _uncheckedIds.Add(user.Id);
+        };
         Controls.Add(_usersList);
 
         _cbAll.Text = "Выбрать всех";
@@ -114,9 +121,9 @@ public sealed class ImportConfirmForm : Form
         _usersList.Items.Clear();
         foreach (var u in filtered)
         {
-            // Every rebuild re-checks all shown items, so changing the search text drops any
-            // manual unchecks and ignores the state of "select all".
-            _usersList.Items.Add(u, isChecked: true);
+            // Every rebuild keeps the checks the user set, so changing the search text does not
+            // undo unchecks or a cleared "select all".
+            _usersList.Items.Add(u, isChecked: !_uncheckedIds.Contains(u.Id));
         }
         _usersList.EndUpdate();
     }

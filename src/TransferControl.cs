@@ -189,6 +189,7 @@ public sealed class TransferControl : UserControl
         _pauseButton.Enabled = true;
         _resumeButton.Enabled = false;
 
+        CancellationTokenSource? cts = null;
         try
         {
             // The first Import click only picks the folder and users, then returns. The transfer
@@ -209,7 +210,7 @@ public sealed class TransferControl : UserControl
             // The webhook is chosen per run from the current settings, so a changed setting takes
             // effect at the next start.
             var webhook = _kind == PortalKind.Cloud ? _settings.CloudWebhook : _settings.BoxedWebhook;
-            _cts = new CancellationTokenSource();
+            cts = _cts = new CancellationTokenSource();
             _gate = new WorkGate();
             var client = new BitrixApiClient(webhook);
 
@@ -225,7 +226,7 @@ public sealed class TransferControl : UserControl
 
             if (DemoMode)
             {
-                await ExportImportEngine.RunDemoAsync(_mode == TransferMode.Export, AppendLog, v => _progressBar.Value = v, _cts.Token);
+                await ExportImportEngine.RunDemoAsync(_mode == TransferMode.Export, AppendLog, v => _progressBar.Value = v, cts.Token);
             }
             else if (_mode == TransferMode.Export)
             {
@@ -252,7 +253,7 @@ public sealed class TransferControl : UserControl
                     // because they may come from a background thread. Before that, the bar is set
                     // directly.
                     if (_progressBar.IsHandleCreated) BeginInvoke(() => _progressBar.Value = v); else _progressBar.Value = v;
-                }, _cts.Token, _selectedUsers, testLimit, _gate, _downloadAvatars, _cacheTasks);
+                }, cts.Token, _selectedUsers, testLimit, _gate, _downloadAvatars, _cacheTasks);
             }
             else
             {
@@ -260,12 +261,12 @@ public sealed class TransferControl : UserControl
                 // Within a file, the same token is passed to ImportAsync.
                 foreach (var (path, _) in _importFiles)
                 {
-                    if (_cts.Token.IsCancellationRequested) break;
+                    cts.Token.ThrowIfCancellationRequested();
                     AppendLog($"=== Импорт из {Path.GetFileName(path)} ===");
                     await ExportImportEngine.ImportAsync(client, path, AppendLog, v =>
                     {
                         if (_progressBar.IsHandleCreated) BeginInvoke(() => _progressBar.Value = v); else _progressBar.Value = v;
-                    }, _cts.Token, _importUserIds, testLimit, _gate, _cbUploadAvatar.Checked);
+                    }, cts.Token, _importUserIds, testLimit, _gate, _cbUploadAvatar.Checked);
                 }
             }
 
@@ -286,21 +287,26 @@ public sealed class TransferControl : UserControl
         }
         finally
         {
-            _running = false;
-            _pauseButton.Visible = false;
-            _resumeButton.Visible = false;
-            _stopButton.Visible = false;
-            _pauseButton.Enabled = true;
-            _resumeButton.Enabled = false;
-            _runButton.Visible = true;
-            _testButton.Visible = _mode == TransferMode.Export;
-            _runButton.Enabled = true;
-            _testButton.Enabled = true;
-            // The token source and gate live for a single run. Clearing them makes the Pause,
-            // Resume and Stop handlers no-ops until the next start.
-            _cts?.Dispose();
-            _cts = null;
-            _gate = null;
+            cts?.Dispose();
+            // A run left by Back that ends after the page was configured again leaves the new
+            // run's token source, gate and buttons alone.
+            if (cts == null || ReferenceEquals(_cts, cts))
+            {
+                _running = false;
+                _pauseButton.Visible = false;
+                _resumeButton.Visible = false;
+                _stopButton.Visible = false;
+                _pauseButton.Enabled = true;
+                _resumeButton.Enabled = false;
+                _runButton.Visible = true;
+                _testButton.Visible = _mode == TransferMode.Export;
+                _runButton.Enabled = true;
+                _testButton.Enabled = true;
+                // The token source and gate live for a single run. Clearing them makes the Pause,
+                // Resume and Stop handlers no-ops until the next start.
+                _cts = null;
+                _gate = null;
+            }
         }
     }
 
@@ -387,7 +393,7 @@ public sealed class TransferControl : UserControl
             var lastNl = text.LastIndexOf('\n');
             var newContent = line.TrimStart('\r');
             if (lastNl >= 0)
-                _log.Text = text[..lastNl] + Environment.NewLine + newContent;
+                _log.Text = text[..(lastNl + 1)] + newContent;
             else
                 _log.Text = newContent;
             _log.SelectionStart = _log.TextLength;

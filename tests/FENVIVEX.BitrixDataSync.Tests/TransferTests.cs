@@ -45,12 +45,15 @@ public class TransferTests : IDisposable
         var anna = Path.Combine(root, "anna_example_com");
         var data = Data(anna);
         Assert.Equal(["Подготовить отчёт за квартал", "Общая задача"], data.Tasks.Select(t => t.Title));
+        Assert.Equal(2, data.Tasks[0].Status);
         Assert.Equal(2, data.Tasks[0].Comments.Count);
         Assert.Equal(["План.txt", "Смета.txt"], data.Tasks[0].Files.Select(f => f.Name));
         Assert.Equal("План работ на квартал.", File.ReadAllText(Path.Combine(anna, data.Tasks[0].Files[0].RelativePath)));
-        var chat = Assert.Single(data.Chats);
+        Assert.Equal(["Общий проект", "Борис Иванов"], data.Chats.Select(c => c.Title));
+        var chat = data.Chats[0];
         Assert.Equal(("Общий проект", 3), (chat.Title, chat.Messages.Count));
         Assert.Equal([1, 2, 3, 4], chat.ParticipantIds);
+        Assert.Equal([2, 1], data.Chats[1].ParticipantIds);
         Assert.True(File.Exists(Path.Combine(anna, chat.HistoryFile)));
         Assert.Contains("  2: Борис Иванов", File.ReadAllText(Path.Combine(anna, "chats", "chat_10_Общий_проект_participants.txt")));
         Assert.Equal(["Новые", "В работе", "Готово"], data.Stages.Select(s => s.Title));
@@ -75,7 +78,7 @@ public class TransferTests : IDisposable
         Assert.Contains("Смета.txt (0 КБ) — ", (string)report["description"]!);
         Assert.Equal(2, All(boxed, "comments").Count(c => (int)c["TASK_ID"]! == (int)report["id"]!));
 
-        var chat = All(boxed, "chats").Last();
+        var chat = All(boxed, "chats").Last(c => (string?)c["title"] == "Общий проект");
         // В data.json только выгруженный пользователь: остальные участники достаются владельцу вебхука.
         Assert.Equal("Общий проект", (string)chat["title"]!);
         Assert.Equal([1, 2], chat["users"]!.AsArray().Select(u => (int)u!).OrderBy(u => u));
@@ -126,6 +129,18 @@ public class TransferTests : IDisposable
         Assert.Contains("    ! Файл вне.txt: не найден в папке", _log);
         Assert.DoesNotContain("вне.txt", All(_stub.Boxed, "disk").Select(o => (string)o["NAME"]!));
         Assert.Equal(["Общий проект"], All(_stub.Boxed, "chats").Select(c => (string)c["title"]!));
+
+        // Снятая галочка остаётся снятой, когда меняется строка поиска.
+        Ui.Run(() =>
+        {
+            using var confirm = new ImportConfirmForm("Облако", "коробочный", [new() { Id = 7, Name = "Анна" }, new() { Id = 8, Name = "Борис" }]);
+            confirm.Show();
+            Ui.All(confirm).OfType<CheckedListBox>().Single().SetItemChecked(1, false);
+            var search = Ui.All(confirm).OfType<TextBox>().Single();
+            search.Text = "б";
+            search.Text = "";
+            Assert.Equal([7], confirm.SelectedUserIds);
+        });
     }
 
     [Fact]
