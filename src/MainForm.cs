@@ -318,6 +318,9 @@ public sealed class MainForm : Form
             _settings.TransferAvatar = false;
             _settings.CacheTasks = false;
             _settings.CacheUsers = false;
+            // The real webhooks kept by demo mode are cleared too, so turning it off restores nothing.
+            _savedCloud = "";
+            _savedBoxed = "";
             Log.Enabled = true;
             UpdateStates();
             return;
@@ -326,7 +329,11 @@ public sealed class MainForm : Form
         Log.Enabled = dialog.LogEnabled;
         _settings.LogEnabled = dialog.LogEnabled;
         dialog.ApplyTo(_settings);
+        // In demo mode the real webhooks are written to disk, not the demo ones.
+        var (cloud, boxed) = (_settings.CloudWebhook, _settings.BoxedWebhook);
+        if (_demoMode) (_settings.CloudWebhook, _settings.BoxedWebhook) = (_savedCloud, _savedBoxed);
         new SettingsStorage().Save(_settings);
+        (_settings.CloudWebhook, _settings.BoxedWebhook) = (cloud, boxed);
     }
 
     private void OpenAbout()

@@ -73,8 +73,8 @@ public sealed class OptionsForm : Form
     }
 
     /// <summary>
-    /// Settings and cache folder first, then the log. Failures in either are ignored, so a clear
-    /// can be partial while still reporting success.
+    /// Settings and cache folder first, then the log. A folder that cannot be deleted is reported
+    /// and nothing counts as cleared; a failure on the log is ignored.
     /// </summary>
     private void ClearData()
     {
@@ -89,9 +89,11 @@ public sealed class OptionsForm : Form
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FENVIVEX Bitrix Data Sync");
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
-        catch
+        catch (Exception ex)
         {
-            // молча пропускаем — файлы настроек могут быть заняты
+            // файлы настроек могут быть заняты — сообщаем, данные не считаются очищенными
+            MessageBox.Show(this, "Не удалось удалить данные: " + ex.Message, "Очистка данных", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
         }
         try
         {

@@ -50,6 +50,9 @@ public class OptionsTests
         Ui.Click(form, "Сохранить");
         Assert.True(Ui.Find<Label>(form, "Отключите демо-режим, чтобы сохранить настройки.").Visible);
         Ui.Click(form, "← Назад");
+        // «Опции» → OK в демо-режиме сохраняют настоящие вебхуки.
+        Ui.Answer(("OK", null));
+        Ui.Click(form, "Опции");
         Ui.Click(form, "Демо-режим");
         Ui.Click(form, "Облачный Битрикс24");
         Assert.Equal("http://127.0.0.1:1/cloud/rest/1/t", Ui.All(form).OfType<TextBox>().First(t => t.Visible).Text);
