@@ -860,12 +860,16 @@ public sealed class BitrixApiClient
         return obj.GetProperty("result").AsInt();
     }
 
-    public async Task<string> UploadFileAsync(int folderId, string name, byte[] content, CancellationToken ct = default)
+    public async Task<string> UploadFileAsync(int folderId, string name, byte[] content, CancellationToken ct = default, int attachToTaskId = 0)
     {
         var b64 = Convert.ToBase64String(content);
         var body = await CallAsync("disk.folder.uploadFile", new { id = folderId, fileContent = new[] { name, b64 }, data = new { NAME = name } }, ct);
         using var doc = JsonDocument.Parse(body);
         var result = doc.RootElement.GetProperty("result");
+        // A file uploaded for a task is attached to it, so a later run finds it among the task's
+        // files.
+        if (attachToTaskId > 0 && result.TryGetProperty("ID", out var fileId))
+            await CallAsync("tasks.task.files.attach", new { taskId = attachToTaskId, fileId = fileId.AsInt() }, ct);
         var url = result.TryGetProperty("DETAIL_URL", out var det) ? (det.GetString() ?? "") : "";
         var dl = result.TryGetProperty("DOWNLOAD_URL", out var d) ? (d.GetString() ?? "") : "";
         // The detail page URL is preferred; the download URL is returned only when it is blank.

@@ -91,6 +91,7 @@ public sealed class HelpForm : Form
         Scope("tasks.task.add — создать задачу");
         Scope("tasks.task.update — изменить задачу");
         Scope("tasks.task.delete — удалить задачу");
+        Scope("tasks.task.files.attach — прикрепить файл к задаче");
         Scope("task.commentitem.getlist — комментарии задачи");
         Scope("task.commentitem.add — добавить комментарий");
         Scope("task.stages.get — стадии «Моего плана»");

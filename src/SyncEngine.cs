@@ -501,7 +501,7 @@ public static class SyncEngine
                 try
                 {
                     var bytes = await cloud.DownloadFileAsync(f.DownloadUrl, ct);
-                    var link = await boxed.UploadFileAsync(folderId, f.Name, bytes, ct);
+                    var link = await boxed.UploadFileAsync(folderId, f.Name, bytes, ct, targetTaskId);
                     // Size is shown in whole kilobytes. For example, 2048 bytes gives "2 КБ" and
                     // 1536 bytes rounds to "2 КБ".
                     links.Add($"{f.Name} ({f.Size / 1024.0:F0} КБ) — {link}");

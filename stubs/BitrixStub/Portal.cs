@@ -153,6 +153,13 @@ public sealed class Portal
                 SetTaskFields(task, p["fields"]);
                 return Result(new JsonObject { ["task"] = task.DeepClone() });
             }
+            case "tasks.task.files.attach":
+            {
+                var id = NewId();
+                Arr("attached").Add(new JsonObject { ["ID"] = id, ["OBJECT_ID"] = I(p["fileId"]) });
+                (Task(p["taskId"])["ufTaskWebdavFiles"] ??= new JsonArray()).AsArray().Add(id);
+                return Result(new JsonObject { ["attachmentId"] = id });
+            }
             case "tasks.task.delete":
             {
                 var task = Task(p["taskId"]);

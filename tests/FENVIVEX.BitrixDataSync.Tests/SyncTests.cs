@@ -109,12 +109,15 @@ public class SyncTests : IDisposable
         disk.Add(new JsonObject { ["ID"] = 5000, ["NAME"] = "Мой диск", ["TYPE"] = "root", ["OWNER"] = 1, ["PARENT_ID"] = 0 });
         for (var i = 1; i <= 60; i++) disk.Add(new JsonObject { ["ID"] = 5000 + i, ["NAME"] = $"Файл {i}.txt", ["TYPE"] = "file", ["PARENT_ID"] = 5000, ["CONTENT"] = "" });
         disk.Add(new JsonObject { ["ID"] = 5100, ["NAME"] = "Перенесённые файлы", ["TYPE"] = "folder", ["PARENT_ID"] = 5000 });
-        await Run(new SyncOptions { SyncFiles = true }, await CloudUsers(1));
+        var anna = await CloudUsers(1);
+        await Run(new SyncOptions { SyncFiles = true }, anna);
+        Assert.Contains("**Файлы из облака:**\nПлан.txt (0 КБ) — ", (string)Task(_stub.Boxed, "Подготовить отчёт за квартал")["description"]!);
+        // Повторное слияние узнаёт прикреплённый к задаче файл и не загружает его второй раз.
+        await Run(new SyncOptions { SyncFiles = true }, anna);
 
         Assert.Single(All(_stub.Boxed, "disk"), o => (string?)o["NAME"] == "Перенесённые файлы");
         var plan = All(_stub.Boxed, "disk").Single(o => (string?)o["NAME"] == "План.txt");
         Assert.Equal(5100, (int)plan["PARENT_ID"]!);
-        Assert.Contains("**Файлы из облака:**\nПлан.txt (0 КБ) — ", (string)Task(_stub.Boxed, "Подготовить отчёт за квартал")["description"]!);
     }
 
     [Fact]
