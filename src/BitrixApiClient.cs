@@ -98,12 +98,8 @@ public sealed class BitrixApiClient
                 // A cancellation during the wait throws here, and finally still releases the
                 // semaphore so later callers are not blocked.
                 await Task.Delay(MinInterval - elapsed, ct);
-                _lastRequestUtc = DateTime.UtcNow;
             }
-            else
-            {
-                _lastRequestUtc = DateTime.UtcNow;
-            }
+            _lastRequestUtc = DateTime.UtcNow;
         }
         finally
         {
@@ -169,7 +165,6 @@ public sealed class BitrixApiClient
     {
         // Blank input gives ""; any other value is returned as it is.
         if (string.IsNullOrWhiteSpace(photo)) return "";
-        if (photo.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return photo;
         return photo;
     }
 
@@ -471,8 +466,7 @@ public sealed class BitrixApiClient
     {
         var body = await CallAsync("task.commentitem.add", new { TASKID = taskId, FIELDS = new { POST_MESSAGE = message } }, ct);
         using var doc = JsonDocument.Parse(body);
-        var result = doc.RootElement;
-        return result.GetProperty("result").AsInt();
+        return doc.RootElement.GetProperty("result").AsInt();
     }
 
     public async Task<List<Stage>> GetStagesAsync(int entityId, string entityType, CancellationToken ct = default)
@@ -529,8 +523,7 @@ public sealed class BitrixApiClient
     {
         var body = await CallAsync("task.stages.add", new { fields = new { TITLE = title, SORT = sort, entityId = entityType == "U" ? 0 : entityId }, onlyUsed = true }, ct);
         using var doc = JsonDocument.Parse(body);
-        var result = doc.RootElement;
-        return result.GetProperty("result").AsInt();
+        return doc.RootElement.GetProperty("result").AsInt();
     }
 
     public async Task DeleteStageAsync(int stageId, CancellationToken ct = default)
@@ -856,8 +849,7 @@ public sealed class BitrixApiClient
         // создаём папку
         var resp = await CallAsync("disk.folder.addSubFolder", new { rootObjectId = root.Value, data = new { NAME = name } }, ct);
         using var d2 = JsonDocument.Parse(resp);
-        var obj = d2.RootElement;
-        return obj.GetProperty("result").AsInt();
+        return d2.RootElement.GetProperty("result").AsInt();
     }
 
     public async Task<string> UploadFileAsync(int folderId, string name, byte[] content, CancellationToken ct = default, int attachToTaskId = 0)
