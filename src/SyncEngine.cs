@@ -36,7 +36,7 @@ public static class SyncEngine
         // E-mails are compared in lower case. If several boxed users share one address, the first
         // one returned wins.
         var boxedByEmail = boxedUsers.Where(u => !string.IsNullOrWhiteSpace(u.Email))
-                                     .GroupBy(u => u.Email!.ToLowerInvariant())
+                                     .GroupBy(u => u.Email.ToLowerInvariant())
                                      .ToDictionary(g => g.Key, g => g.First());
 
         BitrixUser? CloudUser(int id) => cloudUsers.FirstOrDefault(u => u.Id == id);
@@ -49,7 +49,7 @@ public static class SyncEngine
             if (cloudId <= 0) return boxedMe.Id;
             var cu = CloudUser(cloudId);
             if (cu is null || string.IsNullOrWhiteSpace(cu.Email)) return boxedMe.Id;
-            return boxedByEmail.TryGetValue(cu.Email!.ToLowerInvariant(), out var bu) ? bu.Id : boxedMe.Id;
+            return boxedByEmail.TryGetValue(cu.Email.ToLowerInvariant(), out var bu) ? bu.Id : boxedMe.Id;
         }
 
         string CoworkerLabel(int cloudId)
@@ -135,7 +135,7 @@ public static class SyncEngine
         // Only tasks are counted. Chat, column, comment and file errors are logged without
         // changing these counters.
         int done = 0, failed = 0;
-        var processedChatIds = new HashSet<BitrixChat>();
+        var processedChats = new HashSet<BitrixChat>();
 
         foreach (var su in selectedUsers)
         {
@@ -149,11 +149,11 @@ public static class SyncEngine
             if (transferAvatar)
                 await TransferAvatarAsync(cloud, boxed, su, Map, boxedMe, log, ct);
 
-            // Автоарбитраж кадров: если e-mail не найден в коробке — переносим на администратора вебхука коробки.
+            // Если e-mail не найден в коробке — переносим на администратора вебхука коробки.
             bool hasMatch = !string.IsNullOrWhiteSpace(su.Email) && boxedByEmail.ContainsKey(su.Email.Trim().ToLowerInvariant());
             if (!hasMatch)
             {
-                string mailInfo = string.IsNullOrWhiteSpace(su.Email) ? "(e-mail не указан)" : su.Email!;
+                string mailInfo = string.IsNullOrWhiteSpace(su.Email) ? "(e-mail не указан)" : su.Email;
                 log($"  Внимание: e-mail «{mailInfo}» не найден в коробочном портале.");
                 if (confirmBoxedUserNotFound is not null)
                 {
@@ -230,7 +230,7 @@ public static class SyncEngine
                         done++; log($"  → создана (ID {targetId})");
                     }
 
-                    // Todo / комментарии
+                    // Комментарии
                     await MigrateCommentsAsync(cloud, boxed, t, targetId, CoworkerLabel, log, ct);
 
                     // Файлы
@@ -305,24 +305,24 @@ public static class SyncEngine
                 {
                     if (gate is not null) await gate.WaitIfPausedAsync(ct);
                     ct.ThrowIfCancellationRequested();
-                    if (processedChatIds.Contains(ch)) continue;
+                    if (processedChats.Contains(ch)) continue;
                     var participants = chatParticipants.TryGetValue(ch, out var pp) ? pp : new List<int>();
                     // An empty participant list, including one left by a failed member request,
                     // does not filter the chat out. Such a chat is taken by whichever user reaches
                     // it first.
                     if (participants.Count > 0 && !participants.Contains(su.Id)) continue;
                     // Claims the chat for this run, so a later pass over the same list skips it.
-                    if (!processedChatIds.Add(ch)) continue;
+                    if (!processedChats.Add(ch)) continue;
 
                     try
                     {
                         int targetChatId;
                         // An untitled chat gets a generated name, so it still has a non-empty key
                         // for matching by title.
-                        string chunkTitle = string.IsNullOrWhiteSpace(ch.Title)
+                        string chatTitle = string.IsNullOrWhiteSpace(ch.Title)
                             ? (ch.EntityType == "TASKS" ? $"Чат задачи {ch.EntityId}" : $"Чат {ch.ChatId}")
                             : ch.Title;
-                        var key = chunkTitle.Trim().ToLowerInvariant();
+                        var key = chatTitle.Trim().ToLowerInvariant();
 
                         int existChatId = 0;
                         bool exists = key.Length > 0 && boxedChatByTitle.TryGetValue(key, out existChatId);
@@ -349,7 +349,7 @@ public static class SyncEngine
                         if (exists)
                         {
                             targetChatId = existChatId;
-                            log($"  Чат «{Truncate(chunkTitle, 50)}» уже существует (ID {targetChatId}), участники добавляются (слияние).");
+                            log($"  Чат «{Truncate(chatTitle, 50)}» уже существует (ID {targetChatId}), участники добавляются (слияние).");
 
                             try { await boxed.AddChatUsersAsync(targetChatId, mapped, ct); } catch (Exception ex) { log($"  ! Участники: {ex.Message}"); }
                             // In merge mode an existing chat only gets its members added. Its
@@ -359,13 +359,13 @@ public static class SyncEngine
                         else
                         {
                             // Personal dialogs are created in the boxed portal as a group chat of
-                            // type CHAT, named by chunkTitle.
+                            // type CHAT, named by chatTitle.
                             var boxedType = ch.IsUserDialog ? "CHAT" : ch.Type;
-                            targetChatId = await boxed.CreateChatAsync(chunkTitle, boxedType, ch.EntityType, ch.EntityId, ct);
+                            targetChatId = await boxed.CreateChatAsync(chatTitle, boxedType, ch.EntityType, ch.EntityId, ct);
                             // Replace mode must not delete a chat created in this run again.
                             if (key.Length > 0 && o.Mode == SyncMode.Merge) boxedChatByTitle[key] = targetChatId;
                             await boxed.AddChatUsersAsync(targetChatId, mapped, ct);
-                            log($"  Чат «{Truncate(chunkTitle, 50)}» → создан (ID {targetChatId}), участников: {mapped.Count}");
+                            log($"  Чат «{Truncate(chatTitle, 50)}» → создан (ID {targetChatId}), участников: {mapped.Count}");
                         }
 
                         if (o.SyncChatHistory)
@@ -410,7 +410,7 @@ public static class SyncEngine
             {
                 var file = await cloud.GetDiskFileAsync(fileId, ct);
                 if (file is null || string.IsNullOrWhiteSpace(file.DownloadUrl)) { log("  Аватар: файл не найден на облаке."); return; }
-                source = file.DownloadUrl!;
+                source = file.DownloadUrl;
             }
             var bytes = await cloud.DownloadFileAsync(source, ct);
             int targetId = mapUser(su.Id);
@@ -430,7 +430,7 @@ public static class SyncEngine
         catch (Exception ex) { log($"  ! Аватар: {ex.Message}"); }
     }
 
-    // ─── Комментарии (Todo / чат задачи) ───
+    // ─── Комментарии (чат задачи) ───
     private static async Task MigrateCommentsAsync(BitrixApiClient cloud, BitrixApiClient boxed, BitrixTask t, int targetTaskId, Func<int, string> userLabel, Action<string> log, CancellationToken ct)
     {
         try
