@@ -27,8 +27,8 @@ public static class ExportImportEngine
         var portalSub = Sanitize(portal);
         // A new timestamped folder for each run keeps earlier exports from being overwritten, to
         // one-second resolution.
-        var folder = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-        var name = "export_" + portalSub + "_" + folder;
+        var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+        var name = "export_" + portalSub + "_" + stamp;
         var rootDir = Path.Combine(folderPath, name);
         Directory.CreateDirectory(rootDir);
         log("  Папка выгрузки: " + rootDir);
@@ -424,7 +424,7 @@ public static class ExportImportEngine
         }
 
         var expUser = new ExportedUser { Id = su.Id, Name = su.Name, LastName = su.LastName, Email = su.Email };
-        var json = new ExportData
+        var data = new ExportData
         {
             PortalName = su.DisplayName,
             ExportedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -434,7 +434,7 @@ public static class ExportImportEngine
             Stages = stages
         };
         File.WriteAllText(Path.Combine(dir, "data.json"),
-            JsonSerializer.Serialize(json, new JsonSerializerOptions
+            JsonSerializer.Serialize(data, new JsonSerializerOptions
             {
                 WriteIndented = true,
                 Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
@@ -867,7 +867,7 @@ public static class ExportImportEngine
         sb.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>").Append(HtmlEncode(title)).Append("</title></head><body>");
         sb.Append($"<h1>{HtmlEncode(title)}</h1>");
         sb.Append($"<p><i>Экспорт истории чата из {HtmlEncode(portalName)}, сообщений: {messages.Count}</i></p>");
-        sb.Append($"<hr>");
+        sb.Append("<hr>");
         foreach (var m in messages)
         {
             sb.Append("<p><b>").Append(HtmlEncode(userLabel(m.AuthorId))).Append("</b> ");
