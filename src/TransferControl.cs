@@ -96,7 +96,7 @@ public sealed class TransferControl : UserControl
         Controls.Add(_log);
     }
 
-    public event System.Action? BackRequested;
+    public event Action? BackRequested;
 
     /// <summary>
     /// Демо-режим: вместо выгрузки и загрузки идёт их имитация, без выбора папки и запросов к порталу.
@@ -108,7 +108,7 @@ public sealed class TransferControl : UserControl
     private WorkGate? _gate;
     private bool _running;
 
-    // Controls — inicjalizacja inline, żeby nie ostrzegało przed null-assignmentem
+    // Controls are created inline, so none of them is ever null.
     private readonly Label _title = new();
     private readonly Label _status = new();
     private readonly Button _runButton = new();
@@ -342,7 +342,6 @@ public sealed class TransferControl : UserControl
                     "Данные найдены", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
                 return false;
 
-            var portalKind = _kind == PortalKind.Cloud ? "облачный" : "коробочный";
             var allUsers = new List<BitrixUser>();
             foreach (var (_, data) in allData)
             foreach (var u in data.Users)
@@ -355,10 +354,10 @@ public sealed class TransferControl : UserControl
 
             // The portal name is shown only when exactly one file was found. With several files, a
             // count is shown instead.
-            var portalNameDisplay = allData.Count == 1 ? allData[0].Item2.PortalName : $"{allData.Count} пользователей";
+            var portalNameDisplay = allData.Count == 1 ? allData[0].data.PortalName : $"{allData.Count} пользователей";
             AppendLog($"Найдено файлов data.json: {allData.Count}, пользователей: {allUsers.Count}.");
 
-            using var confirm = new ImportConfirmForm(portalNameDisplay, portalKind, allUsers);
+            using var confirm = new ImportConfirmForm(portalNameDisplay, portalName, allUsers);
             var r = confirm.ShowDialog(this);
             // Retry from the confirmation form restarts the loop at folder selection and discards
             // everything loaded so far.
