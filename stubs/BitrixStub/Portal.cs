@@ -344,7 +344,7 @@ public sealed class Portal
     /// <summary>Как Битрикс24, отдаёт только поля из select: REAL_STATUS — realStatus, UF_TASK_WEBDAV_FILES — ufTaskWebdavFiles.</summary>
     private static JsonObject Selected(JsonNode task, JsonNode? select)
     {
-        var keys = (select as JsonArray ?? []).Select(n => string.Concat(S(n).ToLowerInvariant().Split('_').Select((w, i) => i == 0 || w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w.Substring(1))));
+        var keys = (select as JsonArray ?? []).Select(n => string.Concat(S(n).ToLowerInvariant().Split('_').Select((w, i) => i == 0 || w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w.Substring(1)))).ToList();
         var answer = new JsonObject();
         foreach (var pair in task.AsObject())
             if (select == null || keys.Contains(pair.Key)) answer[pair.Key] = pair.Value?.DeepClone();
